@@ -9,8 +9,6 @@ namespace SkinUpdater
     using MediaPortal.Configuration;
     using MediaPortal.Dialogs;
     using MediaPortal.GUI.Library;
-    using MediaPortal.Services;
-    using MediaPortal.Util;
 
     using SharpSvn;
 

@@ -32,9 +32,10 @@ namespace SkinUpdater.Tests
 
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Run("sh", $"serve.sh start {repo} {((IPEndPoint)free.LocalEndpoint).Port}");
-            Url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/svn/skin/";
+            Run("sh", $"serve.sh start {repo} {port}");
+            Url = $"http://127.0.0.1:{port}/svn/skin/";
         }
 
         public void Dispose()

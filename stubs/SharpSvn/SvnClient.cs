@@ -26,15 +26,19 @@ namespace SharpSvn
         internal readonly string Revision;
 
         public SvnUriTarget(Uri uri, long revision)
+            : this(uri, revision.ToString())
         {
-            Url = uri.AbsoluteUri.TrimEnd('/');
-            Revision = revision.ToString();
         }
 
         public SvnUriTarget(Uri uri, SvnRevisionType revision)
-            : this(uri, 0L)
+            : this(uri, "HEAD")
         {
-            Revision = "HEAD";
+        }
+
+        private SvnUriTarget(Uri uri, string revision)
+        {
+            Url = uri.AbsoluteUri.TrimEnd('/');
+            Revision = revision;
         }
     }
 

@@ -2,7 +2,8 @@
 # The Subversion server, real: Apache with mod_dav_svn serves REPO at http://127.0.0.1:PORT/svn.
 # Usage: serve.sh start REPO PORT | serve.sh stop REPO. Its config, pid and log go to REPO.httpd/.
 set -e
-D=$(realpath "$2").httpd
+R=$(realpath "$2")
+D=$R.httpd
 if [ "$1" = stop ]; then
     P=$(cat "$D/pid"); kill "$P"
     while kill -0 "$P" 2>/dev/null; do sleep 0.1; done
@@ -23,7 +24,7 @@ LoadModule dav_module $M/mod_dav.so
 LoadModule dav_svn_module $M/mod_dav_svn.so
 <Location /svn>
 DAV svn
-SVNPath $(realpath "$2")
+SVNPath $R
 Require all granted
 </Location>
 CONF

@@ -119,6 +119,7 @@ namespace SkinUpdater
         private void ListSkins()
         {
             GUIWaitCursor.Show();
+            SkinList.Clear();
             String SkinPath = Config.GetFolder(Config.Dir.Skin);
             if (Directory.Exists(SkinPath))
             {
@@ -145,22 +146,29 @@ namespace SkinUpdater
                             version = Convert.ToInt64(doc.ChildNodes[1].ChildNodes[0].InnerText);
                             uri = new Uri(doc.ChildNodes[1].ChildNodes[1].InnerText);
 
-                            using (SvnClient client = new SvnClient())
+                            try
                             {
-                                SvnInfoEventArgs infoargs;
-                                client.GetInfo(uri, out infoargs);
-                                head = infoargs.Revision;
-                            }
+                                using (SvnClient client = new SvnClient())
+                                {
+                                    SvnInfoEventArgs infoargs;
+                                    client.GetInfo(uri, out infoargs);
+                                    head = infoargs.Revision;
+                                }
 
-                            // Any difference counts as an update, including a recorded revision
-                            // that is newer than head.
-                            if (version == head)
-                            {
-                                item.Label2 = "Up-to-date";
+                                // Any difference counts as an update, including a recorded revision
+                                // that is newer than head.
+                                if (version == head)
+                                {
+                                    item.Label2 = "Up-to-date";
+                                }
+                                else
+                                {
+                                    item.Label2 = String.Format("Update Avalable (from {0} to {1})", version, head);
+                                }
                             }
-                            else
+                            catch (SvnException e)
                             {
-                                item.Label2 = String.Format("Update Avalable (from {0} to {1})", version, head);
+                                item.Label2 = e.Message;
                             }
                         }
                         else
@@ -202,24 +210,34 @@ namespace SkinUpdater
             switch (dlg.SelectedLabelText)
             {
                 case "Update to head revision":
+                    if (!File.Exists(path + @"\SkinVersion.xml"))
+                        break;
                     doc.Load(path + @"\SkinVersion.xml");
                     version = Convert.ToInt64(doc.ChildNodes[1].ChildNodes[0].InnerText);
                     uri = new Uri(doc.ChildNodes[1].ChildNodes[1].InnerText);
                     diff.Clear();
 
-                    using (SvnClient client = new SvnClient())
+                    try
                     {
-                        SvnInfoEventArgs infoargs;
-                        client.GetInfo(uri, out infoargs);
-                        head = infoargs.Revision;
-
-                        // Collects every path changed between the recorded revision and head.
-                        // Paths are relative to the skin URL. Dictionary.Add throws if the same
-                        // path is reported twice.
-                        client.DiffSummary(new SvnUriTarget(uri, version), new SvnUriTarget(uri, SvnRevisionType.Head), (object sender, SvnDiffSummaryEventArgs e) =>
+                        using (SvnClient client = new SvnClient())
                         {
-                            diff.Add(e.Path, e.DiffKind.ToString());
-                        });
+                            SvnInfoEventArgs infoargs;
+                            client.GetInfo(uri, out infoargs);
+                            head = infoargs.Revision;
+
+                            // Collects every path changed between the recorded revision and head.
+                            // Paths are relative to the skin URL. Folders are left out: their files
+                            // are listed too. Dictionary.Add throws if the same path is reported twice.
+                            client.DiffSummary(new SvnUriTarget(uri, version), new SvnUriTarget(uri, SvnRevisionType.Head), (object sender, SvnDiffSummaryEventArgs e) =>
+                            {
+                                if (e.NodeKind != SvnNodeKind.Directory)
+                                    diff.Add(e.Path, e.DiffKind.ToString());
+                            });
+                        }
+                    }
+                    catch (SvnException)
+                    {
+                        break;
                     }
 
                     string skinFolder = Path.Combine(Config.GetFolder(Config.Dir.Skin), SelectedSkin);
@@ -245,9 +263,9 @@ namespace SkinUpdater
                         // again in full.
                         if (file.Value != "Deleted")
                         {
-                            // The URL is the skin's repository URL with the relative path
-                            // appended.
-                            wc.DownloadFile(new Uri(uri + file.Key), target);
+                            // The URL is the skin's repository URL, a slash and the relative path.
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            wc.DownloadFile(new Uri(uri.AbsoluteUri.TrimEnd('/') + "/" + file.Key), target);
                         }
                     }
 

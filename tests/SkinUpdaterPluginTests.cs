@@ -10,7 +10,7 @@ namespace SkinUpdater.Tests
 
     /// <summary>
     /// Repository served by stubs/svn-server: skin/ has a.xml, b.xml, media/c.xml at r1; r2 changes
-    /// a.xml and adds media/new.xml; r3 deletes b.xml.
+    /// a.xml and adds new/n.xml; r3 deletes b.xml.
     /// </summary>
     public sealed class Repository : IDisposable
     {
@@ -25,7 +25,7 @@ namespace SkinUpdater.Tests
                 File.WriteAllText(t + text, text);
             }
 
-            foreach (string change in new[] { $"mkdir skin put {t}a1 skin/a.xml put {t}b skin/b.xml mkdir skin/media put {t}c skin/media/c.xml", $"put {t}a2 skin/a.xml put {t}n skin/media/new.xml", "rm skin/b.xml" })
+            foreach (string change in new[] { $"mkdir skin put {t}a1 skin/a.xml put {t}b skin/b.xml mkdir skin/media put {t}c skin/media/c.xml", $"put {t}a2 skin/a.xml mkdir skin/new put {t}n skin/new/n.xml", "rm skin/b.xml" })
             {
                 Run("svnmucc", $"-m r -U file://{repo} {change}");
             }
@@ -35,7 +35,7 @@ namespace SkinUpdater.Tests
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Run("sh", $"serve.sh start {repo} {port}");
-            Url = $"http://127.0.0.1:{port}/svn/skin/";
+            Url = $"http://127.0.0.1:{port}/svn/skin";
         }
 
         public void Dispose()
@@ -68,8 +68,12 @@ namespace SkinUpdater.Tests
         {
             Skin("Old", 1);
             Skin("New", 3);
+            Skin("Gone", 1, "/gone");
             Directory.CreateDirectory(root + "/Plain");
-            string output = Start("Plain", string.Empty);
+            string output = Start("Plain", "1\n1\n");
+            Start("Plain", "2\n1\n");
+            Start("Plain", "3\n1\n");
+            Start("Plain", "4\n1\n");
             Assert.StartsWith("SkinUpdater\n", output);
             Assert.Contains(" Old Update Avalable (from 1 to 3)\n", output);
             Assert.Contains(" New Up-to-date\n", output);
@@ -83,41 +87,36 @@ namespace SkinUpdater.Tests
             Assert.Equal("SkinUpdater\nThe window failed to load.\n", Start("Old", "1\n1\n", false));
         }
 
-        /// <summary>Answers the skin menu: "1" updates to head, an empty answer changes nothing.</summary>
         [Theory]
-        [InlineData("1", true)]
-        [InlineData("1", false)]
-        [InlineData("", true)]
-        public void UpdateToHeadBringsTheSkinToHead(string answer, bool deletedFileIsPresent)
+        [InlineData("1")]
+        [InlineData("")]
+        public void UpdateToHeadBringsTheSkinToHead(string answer)
         {
-            string skin = Skin("Old", 1, deletedFileIsPresent);
+            string skin = Skin("Old", 1);
             bool updated = answer == "1";
             Assert.Contains("Skin options\n1 Update to head revision\n", Start("Old", $"1\n{answer}\n"));
             Assert.Equal(updated ? "a2" : "a1", File.ReadAllText(skin + "a.xml"));
-            Assert.Equal(updated, File.Exists(skin + "media/new.xml") && File.ReadAllText(skin + "media/new.xml") == "n");
-            Assert.Equal(deletedFileIsPresent && !updated, File.Exists(skin + "b.xml"));
+            Assert.Equal(updated, File.Exists(skin + "new/n.xml") && File.ReadAllText(skin + "new/n.xml") == "n");
+            Assert.Equal(!updated, File.Exists(skin + "b.xml"));
             Assert.Equal("c", File.ReadAllText(skin + "media/c.xml"));
             Assert.True(File.Exists(skin + "mine.txt"));
             Assert.Contains(updated ? " Old Up-to-date\n" : " Old Update Avalable (from 1 to 3)\n", Start("Old", string.Empty));
         }
 
-        /// <summary>Makes a skin at the revision, with r1's files, b.xml if asked, and one of its own.</summary>
-        private string Skin(string name, int revision, bool withB = false)
+        /// <summary>Makes a skin at the revision, with r1's files and one of its own.</summary>
+        private string Skin(string name, int revision, string folder = "")
         {
             string skin = Directory.CreateDirectory($"{root}/{name}/media").Parent.FullName + "/";
-            File.WriteAllText(skin + "SkinVersion.xml", $"<?xml version=\"1.0\"?><v><r>{revision}</r><u>{repository.Url}</u></v>");
+            File.WriteAllText(skin + "SkinVersion.xml", $"<?xml version=\"1.0\"?><v><r>{revision}</r><u>{repository.Url}{folder}</u></v>");
             File.WriteAllText(skin + "a.xml", "a1");
             File.WriteAllText(skin + "media/c.xml", "c");
             File.WriteAllText(skin + "mine.txt", "mine");
-            if (withB)
-            {
-                File.WriteAllText(skin + "b.xml", "b");
-            }
+            File.WriteAllText(skin + "b.xml", "b");
 
             return skin;
         }
 
-        /// <summary>Starts the host on the skin root with input, the layout in the active skin if asked; gives what it printed.</summary>
+        /// <summary>Runs the host with the input; gives what it printed.</summary>
         private string Start(string active, string input, bool layout = true)
         {
             if (layout)

@@ -31,7 +31,6 @@ namespace MediaPortal
                 return;
             }
 
-            GUIWindowManager.ActiveWindow = window.GetID;
             window.OnPageLoad();
             foreach (var control in window.Controls)
             {
@@ -88,7 +87,6 @@ namespace MediaPortal.Dialogs
 
     using MediaPortal.GUI.Library;
 
-    /// <summary>Menu asked on the console.</summary>
     public class GUIDialogMenu : GUIWindow
     {
         private readonly List<string> entries = new List<string>();
@@ -134,14 +132,7 @@ namespace MediaPortal.GUI.Library
 
     public interface ISetupForm
     {
-        string PluginName();
-        string Description();
-        string Author();
-        void ShowPlugin();
-        bool CanEnable();
         int GetWindowId();
-        bool DefaultEnabled();
-        bool HasSetup();
         bool GetHome(out string strButtonText, out string strButtonImage, out string strButtonImageFocus, out string strPictureImage);
     }
 
@@ -182,11 +173,15 @@ namespace MediaPortal.GUI.Library
         {
             Items.Add(item);
         }
+
+        public void Clear()
+        {
+            Items.Clear();
+        }
     }
 
     public static class GUIGraphicsContext
     {
-        /// <summary>The active skin's folder.</summary>
         public static string Skin { get; set; }
     }
 
@@ -216,7 +211,6 @@ namespace MediaPortal.GUI.Library
 
     public class GUIWindow
     {
-        /// <summary>The list controls made by Load, by id.</summary>
         internal readonly Dictionary<int, GUIListControl> Controls = new Dictionary<int, GUIListControl>();
 
         public enum Window

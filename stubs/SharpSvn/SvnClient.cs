@@ -11,6 +11,12 @@ namespace SharpSvn
         Head
     }
 
+    public enum SvnNodeKind
+    {
+        File,
+        Directory
+    }
+
     public enum SvnDiffKind
     {
         Normal,
@@ -42,6 +48,14 @@ namespace SharpSvn
         }
     }
 
+    public class SvnException : Exception
+    {
+        public SvnException(string message)
+            : base(message)
+        {
+        }
+    }
+
     public class SvnInfoEventArgs : EventArgs
     {
         public long Revision { get; internal set; }
@@ -53,17 +67,17 @@ namespace SharpSvn
         public string Path { get; internal set; }
 
         public SvnDiffKind DiffKind { get; internal set; }
+
+        public SvnNodeKind NodeKind { get; internal set; }
     }
 
     public class SvnClient : IDisposable
     {
-        /// <summary>Gives the revision svn info reports: for a URL, the repository's head.</summary>
         public void GetInfo(Uri target, out SvnInfoEventArgs info)
         {
             info = new SvnInfoEventArgs { Revision = long.Parse(Svn("info", target.AbsoluteUri).SelectSingleNode("//entry/@revision").Value) };
         }
 
-        /// <summary>Raises the handler once for each path that differs between the targets.</summary>
         public void DiffSummary(SvnUriTarget from, SvnUriTarget to, EventHandler<SvnDiffSummaryEventArgs> handler)
         {
             foreach (XmlElement path in Svn("diff --summarize", from.Url + "@" + from.Revision, to.Url + "@" + to.Revision).SelectNodes("//path"))
@@ -73,6 +87,7 @@ namespace SharpSvn
                 {
                     Path = Uri.UnescapeDataString(path.InnerText.Substring(from.Url.Length + 1)),
                     DiffKind = item == "none" ? SvnDiffKind.Normal : (SvnDiffKind)Enum.Parse(typeof(SvnDiffKind), item, true),
+                    NodeKind = path.GetAttribute("kind") == "dir" ? SvnNodeKind.Directory : SvnNodeKind.File,
                 });
             }
         }
@@ -94,7 +109,7 @@ namespace SharpSvn
                 svn.WaitForExit();
                 if (svn.ExitCode != 0)
                 {
-                    throw new InvalidOperationException(error.Result.Trim());
+                    throw new SvnException(error.Result.Trim());
                 }
 
                 XmlDocument doc = new XmlDocument();

@@ -196,7 +196,7 @@ namespace MediaPortal.GUI.Library
     {
         private static readonly Dictionary<int, GUIWindow> Windows = new Dictionary<int, GUIWindow>();
 
-        public static int ActiveWindow { get; internal set; }
+        public static int ActiveWindow { get; }
 
         public static GUIWindow GetWindow(int windowId)
         {

@@ -185,7 +185,7 @@ namespace SkinUpdater
 
         protected override void OnClicked(int controlId, GUIControl control, MediaPortal.GUI.Library.Action.ActionType actionType)
         {
-            if (control == (GUIControl)this.SkinList)
+            if (control == this.SkinList)
             {
                 ShowSkinDialog(this.SkinList.SelectedListItem.Label, this.SkinList.SelectedListItem.Path);
             }

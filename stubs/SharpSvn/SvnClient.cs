@@ -85,7 +85,7 @@ namespace SharpSvn
                 string item = path.GetAttribute("item");
                 handler(this, new SvnDiffSummaryEventArgs
                 {
-                    Path = Uri.UnescapeDataString(path.InnerText.Substring(from.Url.Length + 1)),
+                    Path = Uri.UnescapeDataString(path.InnerText.Substring(from.Url.Length).TrimStart('/')),
                     DiffKind = item == "none" ? SvnDiffKind.Normal : (SvnDiffKind)Enum.Parse(typeof(SvnDiffKind), item, true),
                     NodeKind = path.GetAttribute("kind") == "dir" ? SvnNodeKind.Directory : SvnNodeKind.File,
                 });
